@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Net.Http;
 using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using UpdateServerStub;
@@ -41,7 +41,7 @@ public sealed class LauncherTests : IDisposable
         Directory.Delete(temp, recursive: true);
     }
 
-    /// <summary>Writes a zip of the given entries into the served folder and returns its SHA-256.</summary>
+    /// <summary>Writes a one-entry zip into the served folder and returns its SHA-256.</summary>
     private string Publish(string zipName, string entryName, string text, bool executable = false)
     {
         string path = Path.Combine(served, zipName);
@@ -109,7 +109,7 @@ public sealed class LauncherTests : IDisposable
         Assert.Null(PayloadManager.TryReadCurrent());
 
         server.Dispose();
-        await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => PayloadManager.EnsureLatestAsync());
+        await Assert.ThrowsAsync<HttpRequestException>(() => PayloadManager.EnsureLatestAsync());
         Assert.Null(await PayloadManager.TryFetchManifestAsync(CancellationToken.None));
     }
 
