@@ -20,7 +20,7 @@ internal static class Program
     /// The child must exit with exactly 0xDEAD (57005) to end the launcher. Any other exit code,
     /// including 0, leads to a respawn.
     /// </summary>
-    private const int UserQuitExitCode = unchecked((int)0xDEAD);
+    private const int UserQuitExitCode = 0xDEAD;
 
     [DllImport("user32.dll")]
     private static extern bool PostMessage(nint hWnd, uint Msg, nint wParam, nint lParam);
